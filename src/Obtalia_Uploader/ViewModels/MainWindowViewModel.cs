@@ -1,0 +1,9 @@
+namespace Obtalia.Map2Plan.FileUploader.ViewModels;
+
+public class MainWindowViewModel
+{
+    public MainWindowViewModel()
+    {
+
+    }
+}
