@@ -48,7 +48,7 @@ public class StorageService
                         ThumbnailSize.Large, cancellationToken);
             }
 
-            return await ValidateUpload(fileModel);
+            return await ValidateUpload(fileModel, uploadModel.ProjectId);
         }
         catch (Exception e)
         {
@@ -87,12 +87,12 @@ public class StorageService
             await UploadMinio(uploadUri, filePath, cancellationToken);
     }
 
-    private async Task<bool> ValidateUpload(FileModel fileModel)
+    private async Task<bool> ValidateUpload(FileModel fileModel, Guid? projectId)
     {
-        if (!fileModel.ProjectId.HasValue)
+        if (!projectId.HasValue)
             throw new ArgumentException("Missing container id");
         var hash = HashGenerator.GetHashBase64(fileModel.LocalFilePath);
-        var response = await _map2PlanHttpClient.Validate(fileModel.ProjectId.Value, fileModel.Id, hash);
+        var response = await _map2PlanHttpClient.Validate(projectId.Value, fileModel.Id, hash);
 
         if (response == null)
             return false;

@@ -57,7 +57,7 @@ public static class ExifConversion
 
         double? altitude = tags
             .Where(x => x.Name == "GPS Altitude" && !string.IsNullOrWhiteSpace(x.Description))
-            .Select(x => ToDouble(Regex.Match(x.Description!, @"(\d*,\d*)").Groups[0].Value))
+            .Select(x => ToDouble(Regex.Match(x.Description!, @"\d+([.,]\d+)?").Groups[0].Value))
             .FirstOrDefault();
         
         var latitude = CoordinateConversion.DmsToDecimal(latRef + " " + latDms);

@@ -243,6 +243,8 @@ namespace Obtalia.Map2Plan.FileUploader
 			{
 				await _uploadQueueService.AddToUploadQueue(fileName);
 			}
+			
+			StartButton.IsEnabled = true;
 		}
 	}
 }

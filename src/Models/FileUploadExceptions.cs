@@ -1,0 +1,7 @@
+namespace Obtalia.Map2Plan.FileUploader.Models;
+
+public enum FileUploadExceptions
+{
+    FileDuplicateException,
+    FileNotInFlightLogsException
+}

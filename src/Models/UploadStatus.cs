@@ -1,0 +1,11 @@
+namespace Obtalia.Map2Plan.FileUploader.Models;
+
+public enum UploadStatus
+{
+    Queued,
+    Uploading,
+    Completed,
+    Failed,
+    Duplicate,
+    NotAssignable
+}
