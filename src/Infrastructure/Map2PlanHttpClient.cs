@@ -53,12 +53,8 @@ public class Map2PlanHttpClient
     {
         var content = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
-        {
-            var error = content.TrimStart().StartsWith("{")
-                ? JsonConvert.DeserializeObject<ErrorListModel>(content)?.errors?.FirstOrDefault()
-                : null;
-            throw new Exception(error?.Code ?? response.StatusCode.ToString());
-        }
+            throw new Exception(JsonConvert.DeserializeObject<ErrorListModel>(content)?.errors?.FirstOrDefault()?.Code
+                                ?? response.StatusCode.ToString());
 
         return JsonConvert.DeserializeObject<T>(content);
     }
