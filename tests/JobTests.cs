@@ -36,7 +36,7 @@ public class JobTests(StubServer stub)
     }
 
     [Fact]
-    public async Task SignInGivesTheUserNameAndLogoutEmptiesTheRefreshToken()
+    public async Task SignInGivesTheUserNameAndLogoutEmptiesTheRefreshTokenAndSignsOut()
     {
         var identityService = new IdentityService(stub.AppConfig);
 
@@ -49,6 +49,10 @@ public class JobTests(StubServer stub)
         await Task.Delay(3000);
 
         Assert.Empty(File.ReadAllText(RefreshTokenFile));
+
+        await identityService.Login();
+
+        Assert.NotEmpty(File.ReadAllText(RefreshTokenFile));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -7,6 +8,8 @@ using Obtalia.Map2Plan.FileUploader.Configuration;
 using Obtalia.Map2Plan.FileUploader.Infrastructure;
 using Obtalia.Map2Plan.FileUploader.Models;
 using Obtalia.Map2Plan.FileUploader.Util;
+using MetadataExtractor;
+using MetadataExtractor.Formats.Exif;
 using Xunit;
 
 namespace Obtalia.Map2Plan.FileUploader.Tests;
@@ -34,6 +37,9 @@ public class RuleTests
 
         Assert.Equal(new DateTime(2024, 5, 10, 10, 0, 0), ExifConversion.TryParseDate(metaData)?.DateTime);
         Assert.Equal((null, null, null), ExifConversion.ReadGps(null));
+        var altitudeOnly = new GpsDirectory();
+        altitudeOnly.Set(GpsDirectory.TagAltitude, new Rational(3125, 10));
+        Assert.Equal((312.5, null, null), ExifConversion.ReadGps(altitudeOnly.Tags.ToList()));
     }
 
     [Theory]

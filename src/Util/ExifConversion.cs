@@ -60,8 +60,8 @@ public static class ExifConversion
             .Select(x => ToDouble(Regex.Match(x.Description!, @"\d+([.,]\d+)?").Groups[0].Value))
             .FirstOrDefault();
         
-        var latitude = CoordinateConversion.DmsToDecimal(latRef + " " + latDms);
-        var longitude = CoordinateConversion.DmsToDecimal(lngRef + " " + lngDms);
+        double? latitude = latDms == null ? null : CoordinateConversion.DmsToDecimal(latRef + " " + latDms);
+        double? longitude = lngDms == null ? null : CoordinateConversion.DmsToDecimal(lngRef + " " + lngDms);
 
         return (altitude, longitude, latitude);
     }

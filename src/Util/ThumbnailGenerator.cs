@@ -21,7 +21,7 @@ public class ThumbnailGenerator
     public static async Task CreateThumbnail((int width, int height) size, string filePath, int quality,
         string outputPath)
     {
-        var image = SKImage.FromEncodedData(filePath);
+        using var image = SKImage.FromEncodedData(filePath);
         
         var (width, height) = ResizeProportionally(size, image);
 

@@ -111,6 +111,7 @@ public class IdentityService
             Serilog.Log.Error(ex, ex.Message);
         }
 
+        AccessToken = null;
         PersistRefreshToken(string.Empty);
     }
 
