@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -39,7 +38,7 @@ public class RuleTests
         Assert.Equal((null, null, null), ExifConversion.ReadGps(null));
         var altitudeOnly = new GpsDirectory();
         altitudeOnly.Set(GpsDirectory.TagAltitude, new Rational(3125, 10));
-        Assert.Equal((312.5, null, null), ExifConversion.ReadGps(altitudeOnly.Tags.ToList()));
+        Assert.Equal((312.5, null, null), ExifConversion.ReadGps(altitudeOnly.Tags));
     }
 
     [Theory]
