@@ -220,10 +220,10 @@ namespace Obtalia.Map2Plan.FileUploader
 				return;
 			}
 			
-			var fileNames = openFileDialog.FileNames.Select(x => QueueFile.Create(x, (sender as Button)?.DataContext as Project));
-			foreach (var fileName in fileNames)
+			var queueFiles = openFileDialog.FileNames.Select(x => QueueFile.Create(x, (sender as Button)?.DataContext as Project));
+			foreach (var queueFile in queueFiles)
 			{
-				await _uploadQueueService.AddToUploadQueue(fileName);
+				await _uploadQueueService.AddToUploadQueue(queueFile);
 			}
 			
 			StartButton.IsEnabled = true;
@@ -238,10 +238,10 @@ namespace Obtalia.Map2Plan.FileUploader
 				return;
 			}
 			
-			var fileNames = openFileDialog.FileNames.Select(x => QueueFile.Create(x, (sender as Button)?.DataContext as Project));
-			foreach (var fileName in fileNames)
+			var queueFiles = openFileDialog.FileNames.Select(x => QueueFile.Create(x, (sender as Button)?.DataContext as Project));
+			foreach (var queueFile in queueFiles)
 			{
-				await _uploadQueueService.AddToUploadQueue(fileName);
+				await _uploadQueueService.AddToUploadQueue(queueFile);
 			}
 			
 			StartButton.IsEnabled = true;

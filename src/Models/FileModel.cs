@@ -79,7 +79,7 @@ public class FileModel
 
             model.AbsoluteAltitude =
                 ExifConversion.ReadDouble(xmpPropertyInfos, "drone-dji:AbsoluteAltitude") ??
-                gpsLocation.Item1 ?? model.AbsoluteAltitude;
+                gpsLocation.altitude ?? model.AbsoluteAltitude;
             model.RelativeAltitude =
                 ExifConversion.ReadDouble(xmpPropertyInfos, "drone-dji:RelativeAltitude") ??
                 model.RelativeAltitude;
@@ -98,9 +98,9 @@ public class FileModel
                 ExifConversion.ReadDouble(cameraTagEntries, "Aircraft Pitch") ??
                 model.FlightPitchDegree;
             model.Latitude = ExifConversion.ReadDouble(xmpPropertyInfos, "drone-dji:GPSLatitude") ??
-                             gpsLocation.Item3 ?? model.Latitude;
+                             gpsLocation.latitude ?? model.Latitude;
             model.Longitude = ExifConversion.ReadDouble(xmpPropertyInfos, "drone-dji:GPSLongitude") ??
-                              gpsLocation.Item2 ?? model.Longitude;
+                              gpsLocation.longitude ?? model.Longitude;
             model.RecordedDate = ExifConversion.TryParseDate(convertedEntries) ?? DateTimeOffset.Now;
         }
         catch (Exception e)

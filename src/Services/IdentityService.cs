@@ -48,16 +48,16 @@ public class IdentityService
 
             var options = GetOidcClientOptions();
 
-            var client2 = new OidcClient(options);
+            var client = new OidcClient(options);
 
-            var result = await client2.LoginAsync();
+            var result = await client.LoginAsync();
 
             AccessToken = result.AccessToken;
             DecodedAccessToken = new JwtSecurityTokenHandler().ReadJwtToken(result.AccessToken);
 
             IdentityToken = result.IdentityToken;
 
-            var userInfo = await client2.GetUserInfoAsync(result.AccessToken);
+            var userInfo = await client.GetUserInfoAsync(result.AccessToken);
 
             var fullName = GetFullNameFromUserInfo(userInfo);
 
@@ -94,7 +94,7 @@ public class IdentityService
 
         options.PostLogoutRedirectUri = $"{_appConfig.OidcSettings.RedirectUrl}:{_appConfig.OidcSettings.RedirectPort}/logout";
 
-        var client2 = new OidcClient(options);
+        var client = new OidcClient(options);
 
         var request = new LogoutRequest
         {
@@ -104,7 +104,7 @@ public class IdentityService
 
         try
         {
-            FireAndForget(client2.LogoutAsync(request), Console.WriteLine);
+            FireAndForget(client.LogoutAsync(request), Console.WriteLine);
         }
         catch (Exception ex)
         {

@@ -85,22 +85,21 @@ public class UploadQueueService
                 return;
             }
 
-            PostStorageNodeResultModel azureTokenModel = null;
+            PostStorageNodeResultModel uploadModel = null;
             try
             {
                 var response = await _httpClient.CreateFile(queuedFile.ProjectId, fileModel);
-                azureTokenModel = await _httpClient.ReadResponse<PostStorageNodeResultModel>(response);
+                uploadModel = await _httpClient.ReadResponse<PostStorageNodeResultModel>(response);
 
-                var isUploadConfirmed = await _storageService.UploadFile(fileModel, azureTokenModel, (status) =>
+                var isUploadConfirmed = await _storageService.UploadFile(fileModel, uploadModel, (uploadedBytes) =>
                 {
-                    var uploadFractionRounded =
-                        (int)Math.Round((double)status / queuedFile.ContentLength * 100);
-                    queuedFile.PercentageUploaded = uploadFractionRounded;
+                    queuedFile.PercentageUploaded =
+                        (int)Math.Round((double)uploadedBytes / queuedFile.ContentLength * 100);
                 }, cancellationToken);
                 queuedFile.UploadStatus = isUploadConfirmed ? UploadStatus.Completed : UploadStatus.Failed;
                 if (cancellationToken.IsCancellationRequested)
                 {
-                    await _httpClient.DeleteFileEntry(azureTokenModel.Id);
+                    await _httpClient.DeleteFileEntry(uploadModel.Id);
                     queuedFile.UploadStatus = UploadStatus.Queued;
                 }
             }
@@ -113,8 +112,8 @@ public class UploadQueueService
                 else
                     queuedFile.UploadStatus = UploadStatus.Queued;
                 await PersistUploadQueue(cancellationToken);
-                if (azureTokenModel != null)
-                    await _httpClient.DeleteFileEntry(azureTokenModel.Id);
+                if (uploadModel != null)
+                    await _httpClient.DeleteFileEntry(uploadModel.Id);
             }
 
             await PersistUploadQueue(cancellationToken);
