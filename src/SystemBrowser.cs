@@ -26,7 +26,7 @@ namespace Obtalia.Map2Plan.FileUploader {
 
 				try
 				{
-					var result = await listener.WaitForCallbackAsync(10000);
+					var result = await listener.WaitForCallbackAsync();
 					if (string.IsNullOrWhiteSpace(result))
 						return new BrowserResult { ResultType = BrowserResultType.UnknownError, Error = "Empty response." };
 

@@ -143,8 +143,7 @@ namespace Obtalia.Map2Plan.FileUploader
 					SelectedProjectsList.IsEnabled = true;
 					var filesStatDialogWindow = new FilesStatDialogWindow(_uploadQueueService.QueuedFiles);
 					var filesStatDialogResult = filesStatDialogWindow.ShowDialog();
-					var predicate = true;
-					if (filesStatDialogResult.HasValue && filesStatDialogResult.Value == predicate)
+					if (filesStatDialogResult.HasValue && filesStatDialogResult.Value)
 					{
 						var uploadedFiles = _uploadQueueService.QueuedFiles.ToList().Where(queuedFile => queuedFile.UploadStatus is UploadStatus.Duplicate or UploadStatus.Completed);
 						foreach (var queueFile in uploadedFiles)

@@ -59,9 +59,7 @@ public class IdentityService
 
             var userInfo = await client.GetUserInfoAsync(result.AccessToken);
 
-            var fullName = GetFullNameFromUserInfo(userInfo);
-
-            UserName = fullName;
+            UserName = GetFullNameFromUserInfo(userInfo);
 
             PersistRefreshToken(result.RefreshToken);
         }
